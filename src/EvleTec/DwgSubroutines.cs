@@ -265,8 +265,9 @@ namespace EvleTec
 
             // Only the first letter is checked. Arbitrary input is allowed, so text that matches
             // no case leaves the Vertex default in place; "measure With vertex" is picked up by
-            // its capital W.
-            string kywrd = pr_positioningMode.StringResult.Substring(0, 1);
+            // its capital W, wherever it stands.
+            string kywrd = pr_positioningMode.StringResult;
+            kywrd = kywrd.Substring(Math.Max(kywrd.IndexOf('W'), 0), 1);
             switch (kywrd)
             {
                 case "V":
