@@ -17,8 +17,7 @@ namespace Bricscad.EditorInput
         None = 5000,
         Error = -5001,
         Cancel = -5002,
-        OK = 5100,
-        Keyword = -5005
+        OK = 5100
     }
 
     public enum SamplerStatus

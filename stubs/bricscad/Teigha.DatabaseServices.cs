@@ -29,7 +29,6 @@ namespace Teigha.DatabaseServices
     [Flags]
     public enum RowType
     {
-        Unknown = 0,
         DataRow = 1,
         TitleRow = 2,
         HeaderRow = 4
@@ -105,7 +104,7 @@ namespace Teigha.DatabaseServices
     {
     }
 
-    public abstract class DBObject : IDisposable
+    public abstract class DBObject
     {
         public ObjectId ObjectId { get; internal set; }
         public ObjectId OwnerId { get; internal set; }
@@ -119,10 +118,6 @@ namespace Teigha.DatabaseServices
         public void Erase()
         {
             IsErased = true;
-        }
-
-        public void Dispose()
-        {
         }
 
         /// <summary>
@@ -196,7 +191,7 @@ namespace Teigha.DatabaseServices
         /// <summary>
         /// The object with this handle, or ObjectId.Null where there is none.
         /// </summary>
-        public ObjectId GetObjectId(long handle)
+        internal ObjectId GetObjectId(long handle)
         {
             return m_Objects.ContainsKey(handle) ? new ObjectId(this, handle) : ObjectId.Null;
         }
@@ -445,8 +440,6 @@ namespace Teigha.DatabaseServices
             m_Owner = owner;
         }
 
-        public int Count => m_Ids.Count;
-
         public ObjectId AppendAttribute(AttributeReference attributeReference)
         {
             ObjectId id = m_Owner.ResidentDatabase().Add(attributeReference, m_Owner.ObjectId);
@@ -495,19 +488,17 @@ namespace Teigha.DatabaseServices
     }
 
     /// <summary>
-    /// A light-weight polyline of straight segments. Parameter i is vertex i; between two
-    /// vertices it grows linearly.
+    /// An open light-weight polyline of straight segments at elevation 0, with two vertices or
+    /// more. Parameter i is vertex i; between two vertices it grows linearly.
     /// </summary>
     public class Polyline : Entity
     {
         private readonly List<Point2d> m_Vertices = new List<Point2d>();
 
-        public bool Closed { get; set; }
-        public double Elevation { get; set; }
         public int NumberOfVertices => m_Vertices.Count;
         internal override string DxfName => "LWPOLYLINE";
 
-        private int SegmentCount => Closed ? m_Vertices.Count : Math.Max(m_Vertices.Count - 1, 0);
+        private int SegmentCount => Math.Max(m_Vertices.Count - 1, 0);
 
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
         {
@@ -517,12 +508,12 @@ namespace Teigha.DatabaseServices
 
         public Point3d GetPoint3dAt(int value)
         {
-            return new Point3d(m_Vertices[value].X, m_Vertices[value].Y, Elevation);
+            return new Point3d(m_Vertices[value].X, m_Vertices[value].Y, 0);
         }
 
         private double SegmentLength(int segment)
         {
-            return GetPoint3dAt(segment).DistanceTo(GetPoint3dAt((segment + 1) % m_Vertices.Count));
+            return GetPoint3dAt(segment).DistanceTo(GetPoint3dAt(segment + 1));
         }
 
         public double Length => Enumerable.Range(0, SegmentCount).Sum(SegmentLength);
@@ -530,9 +521,8 @@ namespace Teigha.DatabaseServices
         public double GetDistanceAtParameter(double value)
         {
             if (value < 0 || value > SegmentCount) throw new ArgumentException("eInvalidInput: parameter off the polyline");
-            int segment = Math.Min((int)value, Math.Max(SegmentCount - 1, 0));
-            double distance = Enumerable.Range(0, segment).Sum(SegmentLength);
-            return SegmentCount == 0 ? 0 : distance + (value - segment) * SegmentLength(segment);
+            int segment = Math.Min((int)value, SegmentCount - 1);
+            return Enumerable.Range(0, segment).Sum(SegmentLength) + (value - segment) * SegmentLength(segment);
         }
 
         public double GetParameterAtDistance(double dist)
@@ -551,11 +541,10 @@ namespace Teigha.DatabaseServices
         public Point3d GetPointAtParameter(double value)
         {
             if (value < 0 || value > SegmentCount) throw new ArgumentException("eInvalidInput: parameter off the polyline");
-            int segment = Math.Min((int)value, Math.Max(SegmentCount - 1, 0));
-            if (SegmentCount == 0) return GetPoint3dAt(0);
-            Point3d a = GetPoint3dAt(segment), b = GetPoint3dAt((segment + 1) % m_Vertices.Count);
+            int segment = Math.Min((int)value, SegmentCount - 1);
+            Point3d a = GetPoint3dAt(segment), b = GetPoint3dAt(segment + 1);
             double t = value - segment;
-            return new Point3d(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t, Elevation);
+            return new Point3d(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t, 0);
         }
 
         /// <summary>
@@ -564,16 +553,16 @@ namespace Teigha.DatabaseServices
         private double ClosestParameter(Point3d point)
         {
             double best = 0, bestDistance = double.MaxValue;
-            for (int i = 0; i < Math.Max(SegmentCount, 1); i++)
+            for (int i = 0; i < SegmentCount; i++)
             {
-                Point3d a = GetPoint3dAt(i), b = GetPoint3dAt((i + 1) % m_Vertices.Count);
+                Point3d a = GetPoint3dAt(i), b = GetPoint3dAt(i + 1);
                 double dx = b.X - a.X, dy = b.Y - a.Y, lengthSquared = dx * dx + dy * dy;
                 double t = lengthSquared == 0 ? 0 : Math.Max(0, Math.Min(1, ((point.X - a.X) * dx + (point.Y - a.Y) * dy) / lengthSquared));
-                double distance = GetPointAtParameter(SegmentCount == 0 ? 0 : i + t).DistanceTo(point);
+                double distance = GetPointAtParameter(i + t).DistanceTo(point);
                 if (distance < bestDistance)
                 {
                     bestDistance = distance;
-                    best = SegmentCount == 0 ? 0 : i + t;
+                    best = i + t;
                 }
             }
             return best;
@@ -715,7 +704,7 @@ namespace Teigha.DatabaseServices
     /// </summary>
     public class Layout : DBObject
     {
-        public ObjectId BlockTableRecordId { get; set; }
+        public ObjectId BlockTableRecordId { get; }
     }
 
     public class LayoutManager

@@ -16,8 +16,7 @@ namespace Teigha.Runtime
     [Flags]
     public enum CommandFlags
     {
-        Modal = 0,
-        Transparent = 1
+        Modal = 0
     }
 
     /// <summary>

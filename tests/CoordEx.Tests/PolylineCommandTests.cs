@@ -50,5 +50,15 @@ namespace CoordEx.Tests
             Assert.Equal(new[] { "A1B", "A2B", "A3B", "A4B", "A5B", "A6B" }, points.Select(p => HostSession.Attributes(p)["ID"]));
             Assert.All(points, p => Assert.Equal("3", HostSession.Attributes(p)["TYPE"]));
         }
+
+        [Fact]
+        public void SharedVertexOfTwoPolylinesTakesOneIdOnce()
+        {
+            var doc = HostSession.Run("PLINE|0,0|100,0||PLINE|100,0|100,100||CEX3_COORDINATE_POLYLINE|V|B|1||ALL");
+
+            List<BlockReference> points = HostSession.Entities<BlockReference>(doc);
+            Assert.Equal(new[] { "(0,0,0)", "(100,0,0)", "(100,100,0)" }, points.Select(p => p.Position.ToString()));
+            Assert.Equal(new[] { "1", "2", "3" }, points.Select(p => HostSession.Attributes(p)["ID"]));
+        }
     }
 }
