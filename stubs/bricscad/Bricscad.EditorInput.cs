@@ -428,7 +428,7 @@ namespace Bricscad.EditorInput
         /// <summary>
         /// The entities of model space, not erased, that pass the filter.
         /// </summary>
-        private IEnumerable<ObjectId> Candidates(SelectionFilter filter)
+        private List<ObjectId> Candidates(SelectionFilter filter)
         {
             var tr = m_Database.TransactionManager.StartTransaction();
             var space = (BlockTableRecord)tr.GetObject(m_Database.CurrentSpaceId, OpenMode.ForRead);
@@ -447,7 +447,7 @@ namespace Bricscad.EditorInput
         {
             string line = Ask(options.MessageForAdding);
             if (line == null) return new PromptSelectionResult(null);
-            List<ObjectId> candidates = Candidates(filter).ToList();
+            List<ObjectId> candidates = Candidates(filter);
             if (line.Trim().Equals("ALL", StringComparison.OrdinalIgnoreCase)) return new PromptSelectionResult(new SelectionSet(candidates));
 
             var taken = new List<ObjectId>();

@@ -24,13 +24,8 @@ namespace CoordEx.Tests
         public static Document Run(string script, string settingsFile = "")
         {
             EvleTec.Properties.Settings.Default.CoordEx_CurrentSettingsFile = settingsFile;
-            var output = new StringWriter();
-            Document doc = Host.Run(PluginPath, new StringReader(script.Replace("|", Environment.NewLine)), output);
-            Transcript = output.ToString();
-            return doc;
+            return Host.Run(PluginPath, new StringReader(script.Replace("|", Environment.NewLine)), TextWriter.Null);
         }
-
-        public static string Transcript { get; private set; }
 
         public static List<T> Entities<T>(Document doc) where T : Entity
         {
