@@ -106,11 +106,12 @@ namespace EvleTec
         }
 
         /// <summary>
-        /// Like Equals, the hash is taken from Position alone.
+        /// Points within the tolerance are equal, and that equality chains across any distance,
+        /// so the one hash that agrees with Equals is one that all points share.
         /// </summary>
         public override int GetHashCode()
         {
-            return -425505606 + Position.GetHashCode();
+            return -425505606;
         }
 
         /// <summary>

@@ -192,6 +192,7 @@ namespace EvleTec
                     else
                     {
                         keepAdding = false;
+                        blockRef.Dispose();
                         tr.Abort();
                     }
                 }
@@ -263,9 +264,9 @@ namespace EvleTec
 
             if (pr_positioningMode.Status != Bricscad.EditorInput.PromptStatus.OK) return;
 
-            // Only the first letter is checked. Arbitrary input is allowed, so text that matches
-            // no case leaves the Vertex default in place; "measure With vertex" is picked up by
-            // its capital W, wherever it stands.
+            // A capital W, wherever it stands, picks "measure With vertex"; else the first letter
+            // is checked. Arbitrary input is allowed, so text that matches no case leaves the
+            // Vertex default in place.
             string kywrd = pr_positioningMode.StringResult;
             kywrd = kywrd.Substring(Math.Max(kywrd.IndexOf('W'), 0), 1);
             switch (kywrd)
@@ -882,8 +883,9 @@ namespace EvleTec
                             }
                         }
 
-                        // The digits prompt is reused for the row count; its options still allow
-                        // zero and disallow negatives.
+                        // The digits prompt is reused for the row count; zero rows would never
+                        // fit the points, so zero is refused as are negatives.
+                        pio_digits.AllowZero = false;
                         pio_digits.DefaultValue = ptCount;
                         pio_digits.Message = "\nNumber of rows in the table";
                         pir_digits = ed.GetInteger(pio_digits);

@@ -29,7 +29,7 @@ namespace PelvaNor
 
         void IExtensionApplication.Terminate()
         {
-            CoordExDwgSubroutines.Dispose();
+            CoordExDwgSubroutines?.Dispose();
         }
 
 

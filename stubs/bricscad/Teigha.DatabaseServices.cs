@@ -104,7 +104,7 @@ namespace Teigha.DatabaseServices
     {
     }
 
-    public abstract class DBObject
+    public abstract class DBObject : IDisposable
     {
         public ObjectId ObjectId { get; internal set; }
         public ObjectId OwnerId { get; internal set; }
@@ -118,6 +118,13 @@ namespace Teigha.DatabaseServices
         public void Erase()
         {
             IsErased = true;
+        }
+
+        /// <summary>
+        /// The stand-in's objects live in managed memory alone, so there is no native object to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         /// <summary>

@@ -49,9 +49,10 @@ namespace CoordEx.Tests
         public void IntegerIdsSortBeforeTextIdsInColumnBlocks()
         {
             var doc = HostSession.Run("CEX3_COORDINATE_POINT|A1|||1,1||CEX3_COORDINATE_POINT|10|||2,2||CEX3_COORDINATE_POINT|2|||3,3|"
-                + "|CEX3_EXTRACT|0||0,0|2");
+                + "|CEX3_EXTRACT|0||0,0|0|2");
 
-            // Two rows for three points: a second block of the six columns takes the third.
+            // Zero rows is refused and asked again. Two rows for three points: a second block of
+            // the six columns takes the third.
             Table table = HostSession.Entities<Table>(doc).Single();
             Assert.Equal(12, table.Columns.Count);
             Assert.Equal(new[] { "2", "", "3", "3", "0", "", "A1", "", "1", "1", "0", "" }, HostSession.Row(table, 3));

@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using EvleTec;
 using File_Names;
+using Teigha.Geometry;
 using Xunit;
 
 namespace CoordEx.Tests
@@ -37,6 +39,17 @@ namespace CoordEx.Tests
             Assert.Equal("00000000000000KP", "KP".ToGSI16format());
             Assert.Equal("0000000005123460", 5123.456.ToGSI16format(2));
             Assert.Equal("0000000005123456", 5123.456.ToGSI16format(3));
+        }
+
+        [Fact]
+        public void PointsWithinTheToleranceAreOneInAHashSet()
+        {
+            var points = new HashSet<CoordExPoint_StringNumber>
+            {
+                new CoordExPoint_StringNumber("1", new Point3d(100, 200, 0), "", "", ""),
+                new CoordExPoint_StringNumber("2", new Point3d(100.00005, 200, 0), "", "", "")
+            };
+            Assert.Single(points);
         }
 
         [Fact]
