@@ -267,9 +267,9 @@ namespace EvleTec
             // A capital W, wherever it stands, picks "measure With vertex"; else the first letter
             // is checked. Arbitrary input is allowed, so text that matches no case leaves the
             // Vertex default in place.
-            string kywrd = pr_positioningMode.StringResult;
-            kywrd = kywrd.Substring(Math.Max(kywrd.IndexOf('W'), 0), 1);
-            switch (kywrd)
+            string keyword = pr_positioningMode.StringResult;
+            keyword = keyword.Substring(Math.Max(keyword.IndexOf('W'), 0), 1);
+            switch (keyword)
             {
                 case "V":
                     posMod = PositioningMode.Vertex;
@@ -310,8 +310,8 @@ namespace EvleTec
 
             if (pr_pointType.Status != Bricscad.EditorInput.PromptStatus.OK) return;
 
-            kywrd = pr_pointType.StringResult.Substring(0, 1);
-            switch (kywrd)
+            keyword = pr_pointType.StringResult.Substring(0, 1);
+            switch (keyword)
             {
                 case "A":
                     posAttVal = PointType.Axis;
@@ -585,7 +585,7 @@ namespace EvleTec
 
                     foreach (CoordExPoint_StringNumber point in points)
                     {
-                        bool trans = false;
+                        bool reused = false;
                         foreach (KeyValuePair<Teigha.DatabaseServices.ObjectId, Point3d> item in alreadyExist)
                         {
                             // A new point within 0.0001 drawing units of an existing block reuses
@@ -605,12 +605,12 @@ namespace EvleTec
                                 // loop breaks right after. It also makes sure that one existing
                                 // block can take over at most one new point.
                                 alreadyExist.Remove(item.Key);
-                                trans = true;
+                                reused = true;
                                 break;
                             }
                         }
 
-                        if (!trans)
+                        if (!reused)
                         {
                             db.CoordEx_InsertBlockReference(tr, space, blockDef, point.Position, point.Number, point.Code, point.Station, point.Type);
                         }
@@ -837,8 +837,8 @@ namespace EvleTec
                     {
                         // CVPORT above 1 means a viewport is active in the layout, so the editor
                         // switches to paper space before the table location is picked.
-                        var vpCount = Convert.ToInt32(Bricscad.ApplicationServices.Application.GetSystemVariable("CVPORT"));
-                        if (vpCount > 1)
+                        var currentViewport = Convert.ToInt32(Bricscad.ApplicationServices.Application.GetSystemVariable("CVPORT"));
+                        if (currentViewport > 1)
                         {
                             ed.SwitchToPaperSpace();
                         }
