@@ -15,7 +15,7 @@ namespace EvleTec
         /// <summary>
         /// Point type attribute tag.
         /// </summary>
-        private const string TypeTag = "TYPE";
+        internal const string TypeTag = "TYPE";
 
         private static readonly Regex regexNumbering = new Regex(@"^(\D*)(\d+)(.*)$");
 

@@ -99,9 +99,8 @@ namespace EvleTec
             textfiledecimalsymbol = ".";
 
             // The directory is joined with a literal backslash, so it should be given without a
-            // trailing separator: "dir" becomes "dir\CoordExDefaultSettings.json". The base name
-            // matches Constants.CoordExDefaultSettingsFileName.
-            m_DefaultSettingsFile = defaultSettingsFileDirectory + "\\CoordExDefaultSettings.json";
+            // trailing separator: "dir" becomes "dir\CoordExDefaultSettings.json".
+            m_DefaultSettingsFile = defaultSettingsFileDirectory + "\\" + Constants.CoordExDefaultSettingsFileName + ".json";
         }
         /// <summary>
         /// User selected settings file location and copies its contents into 

@@ -114,7 +114,7 @@ namespace EvleTec
             Bricscad.EditorInput.PromptResult pr_startingNumber = ed.GetString(pso_startingNumber);
             if (pr_startingNumber.Status != Bricscad.EditorInput.PromptStatus.OK) return;
 
-            string positionAttributeValue = "3";
+            string positionAttributeValue = ((int)PointType.Center).ToString();
             string codeAttributeValue = "";
 
             Bricscad.EditorInput.PromptKeywordOptions pos_pointType = new Bricscad.EditorInput.PromptKeywordOptions("\nSelect point type: ");
@@ -133,17 +133,17 @@ namespace EvleTec
                 {
                     case "A":
                         {
-                            positionAttributeValue = "2";
+                            positionAttributeValue = ((int)PointType.Axis).ToString();
                             break;
                         }
                     case "B":
                         {
-                            positionAttributeValue = "1";
+                            positionAttributeValue = ((int)PointType.Boundary).ToString();
                             break;
                         }
                     case "C":
                         {
-                            positionAttributeValue = "3";
+                            positionAttributeValue = ((int)PointType.Center).ToString();
                             break;
                         }
                 }
@@ -288,7 +288,7 @@ namespace EvleTec
             {
                 Bricscad.EditorInput.PromptDoubleOptions pdo_mInterval = new Bricscad.EditorInput.PromptDoubleOptions("\nSegment length: ")
                 {
-                    DefaultValue = 100.0,
+                    DefaultValue = measuringInterval,
                     UseDefaultValue = true,
                     AllowZero = false,
                     AllowNegative = false,
@@ -666,13 +666,13 @@ namespace EvleTec
                         var pointCode = ptRefAttrVals.ContainsKey(CoordExSettings.CodeTag) ? ptRefAttrVals[CoordExSettings.CodeTag] : "";
                         // A block without a TYPE attribute is exported as type "3", the same as
                         // Center.
-                        var pointType = ptRefAttrVals.ContainsKey("TYPE") ? ptRefAttrVals["TYPE"] : "3";
+                        var pointType = ptRefAttrVals.ContainsKey(CoordExExtensions.TypeTag) ? ptRefAttrVals[CoordExExtensions.TypeTag] : ((int)PointType.Center).ToString();
                         var pointStation = ptRefAttrVals.ContainsKey(CoordExSettings.StationOnAxisTag) ? ptRefAttrVals[CoordExSettings.StationOnAxisTag] : "";
 
-                        // NumberStyles.None takes only plain digits, so IDs with signs, spaces or
-                        // letters sort as text. Integer IDs are sorted by number (2 before 10) and
-                        // placed ahead of all text IDs.
-                        if (int.TryParse(pointNumber, NumberStyles.None, CultureInfo.InvariantCulture, out var intNumber))
+                        // The integer number style takes only plain digits, so IDs with signs,
+                        // spaces or letters sort as text. Integer IDs are sorted by number (2
+                        // before 10) and placed ahead of all text IDs.
+                        if (int.TryParse(pointNumber, Constants.CoordExIntegerNumberStyle, CultureInfo.InvariantCulture, out var intNumber))
                         {
                             pointIntNumbers.Add(new CoordExPoint_IntNumber(intNumber, ptBlkRef.Position, pointCode, pointType, pointStation));
                         }
