@@ -8,7 +8,6 @@ using System.Windows.Data;
 using System.Globalization;
 
 using File_Names;
-using PelvaNor;
 
 
 namespace EvleTec
@@ -86,7 +85,6 @@ namespace EvleTec
         {
             tbLayer.GetBindingExpression(TextBox.TextProperty).UpdateSource();
 
-            tbBlockName.GetBindingExpression(TextBox.TextProperty).UpdateSource();
             tbBlockName.GetBindingExpression(TextBox.TextProperty).UpdateSource();
             tbIDTag.GetBindingExpression(TextBox.TextProperty).UpdateSource();
             tbIDOnAxisPrecision.GetBindingExpression(TextBox.TextProperty).UpdateSource();

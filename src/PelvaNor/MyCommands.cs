@@ -1,5 +1,4 @@
 using EvleTec;
-using Newtonsoft.Json;
 using Teigha.Runtime;
 
 namespace PelvaNor
